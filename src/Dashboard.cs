@@ -1,0 +1,12 @@
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows.Threading;
+
+namespace Installer;
+
+/// <summary>
+/// Carries the warnings collected while uninstalling.
+/// </summary>
+internal sealed record UninstallResult(IReadOnlyList<string> Warnings);
+
+internal sealed record AogInstallSettings(string InstallRoot);
