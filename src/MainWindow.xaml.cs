@@ -302,9 +302,9 @@ public partial class MainWindow : Window
         }
         catch
         {
-            TryDeleteDirectory(targetDir);
             if (hadOldInstall && Directory.Exists(previousDir))
             {
+                TryDeleteDirectory(targetDir);
                 Directory.Move(previousDir, targetDir);
             }
             throw;
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
             FileName = "icacls.exe",
             UseShellExecute = false,
             CreateNoWindow = true,
-            ArgumentList = { InstallRoot, "/grant", $"{BuiltinUsersSid}:(OI)(CI)M", "/T", "/C" }
+            ArgumentList = { gamesDir, "/grant", $"{BuiltinUsersSid}:(OI)(CI)M", "/T", "/C" }
         });
 
         if (process is null)
