@@ -1,14 +1,11 @@
 using System.Diagnostics;
 using System.Collections.Generic;
-using System.Collections;
 using System.Text.Json;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Principal;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
