@@ -176,9 +176,9 @@ internal static class ParallelPackageDownloader
         }
     }
 
-    private static async Task DownloadSingleAsync(HttpClient http, string path, string destinationPath, string failureMessage, IProgress<double>? progress, string? expectedSha256)
+    private static async Task DownloadSingleAsync(HttpClient http, string url, string destinationPath, string failureMessage, IProgress<double>? progress, string? expectedSha256)
     {
-        using var response = await http.GetAsync(path, HttpCompletionOption.ResponseHeadersRead);
+        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode)
         {
             throw new InvalidOperationException($"{failureMessage} HTTP {(int)response.StatusCode} {response.ReasonPhrase}");
