@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            TryDeleteDirectory(tempRoot);
+            DeleteDirectoryIfExists(tempRoot);
         }
     }
 
@@ -281,11 +281,11 @@ public partial class MainWindow : Window
         EnsureInsideInstallRoot(stagingDir);
         EnsureInsideInstallRoot(previousDir);
 
-        TryDeleteDirectory(stagingDir);
+        DeleteDirectoryIfExists(stagingDir);
         CopyDirectory(sourceDir, stagingDir);
 
         var hadOldInstall = false;
-        TryDeleteDirectory(previousDir);
+        DeleteDirectoryIfExists(previousDir);
         try
         {
             if (Directory.Exists(targetDir))
@@ -295,13 +295,13 @@ public partial class MainWindow : Window
             }
 
             Directory.Move(stagingDir, targetDir);
-            TryDeleteDirectory(previousDir);
+            DeleteDirectoryIfExists(previousDir);
         }
         catch
         {
             if (hadOldInstall && Directory.Exists(previousDir))
             {
-                TryDeleteDirectory(targetDir);
+                DeleteDirectoryIfExists(targetDir);
                 Directory.Move(previousDir, targetDir);
             }
             throw;
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            TryDeleteDirectory(fullPath);
+            DeleteDirectoryIfExists(fullPath);
         }
         catch (Exception ex)
         {
@@ -597,7 +597,7 @@ public partial class MainWindow : Window
         {
             if (Directory.Exists(LauncherDataDir))
             {
-                TryDeleteDirectory(LauncherDataDir);
+                DeleteDirectoryIfExists(LauncherDataDir);
             }
         }
         catch (Exception ex)
@@ -686,16 +686,16 @@ public partial class MainWindow : Window
         }
     }
 
-    private static void TryDeleteDirectory(string path)
+    private static void DeleteDirectoryIfExists(string path)
     {
         if (!Directory.Exists(path))
         {
             return;
         }
 
-        foreach (var directory in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
         {
-            File.SetAttributes(directory, FileAttributes.Normal);
+            File.SetAttributes(file, FileAttributes.Normal);
         }
 
         Directory.Delete(path, true);
